@@ -6,6 +6,18 @@ using System.Data;
 
 public partial class _Default : System.Web.UI.Page
 {
+    // The organisation whose lists were built last.
+    string jurrooo;
+
+    /// <summary>
+    /// Returns the connection string of that name from web.config, or null where there is none.
+    /// </summary>
+    static string GetConnectionStringByName(string name)
+    {
+        System.Configuration.ConnectionStringSettings settings = System.Configuration.ConfigurationManager.ConnectionStrings[name];
+        return settings == null ? null : settings.ConnectionString;
+    }
+
     /// <summary>
     /// Runs when the organisation changes. It reads the user's settings and the organisation
     /// number, rebuilds the SELECT of all three document lists for the chosen status, and rebinds
