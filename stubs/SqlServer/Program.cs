@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 int port = 1433;
+byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General, case-insensitive
 var db = new SqliteConnection("Data Source=:memory:");
 db.Open();
 db.CreateFunction("VarChar", (long length) => "varchar");
@@ -57,7 +58,7 @@ void Serve(TcpClient client)
             {
                 string database = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
                 Token(reply, 0xE3, w => { w.Write((byte)1); BVarChar(w, database); BVarChar(w, ""); });
-                Token(reply, 0xE3, w => { w.Write(new byte[] { 7, 5 }); w.Write(Collation); w.Write((byte)0); });
+                Token(reply, 0xE3, w => { w.Write(new byte[] { 7, 5 }); w.Write(collation); w.Write((byte)0); });
                 Token(reply, 0xE3, w => { w.Write((byte)4); BVarChar(w, "4096"); BVarChar(w, "4096"); });
                 Token(reply, 0xAD, w => { w.Write(new byte[] { 1, 0x74, 0, 0, 4 }); BVarChar(w, "SQL Server stand-in"); w.Write(new byte[] { 11, 0, 0, 0 }); });
                 Done(reply, 0, 0);
@@ -140,7 +141,7 @@ void Execute(BinaryWriter w, string sql, List<(string Name, object Value)> value
                         if (kinds[i] == "bit") w.Write(new byte[] { 0x68, 1 });
                         if (kinds[i] == "int") w.Write(new byte[] { 0x26, 4 });
                         if (kinds[i] == "decimal") w.Write(new byte[] { 0x6A, 17, 38, (byte)scales[i] });
-                        if (kinds[i] == "nvarchar") { w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(Collation); }
+                        if (kinds[i] == "nvarchar") { w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(collation); }
                         BVarChar(w, reader.GetName(i));
                     }
                     while (reader.Read())
@@ -320,9 +321,4 @@ static string LikeRegex(string pattern)
         else regex.Append(Regex.Escape(pattern[i].ToString()));
     }
     return regex.Append('$').ToString();
-}
-
-partial class Program
-{
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 }
