@@ -13,16 +13,17 @@ public sealed class Site : IDisposable
     {
         process = Process.Start(new ProcessStartInfo("bash", "start.sh tests/data.sql") { WorkingDirectory = Root });
         using var client = new HttpClient();
-        for (var until = DateTime.Now.AddMinutes(3); ; Thread.Sleep(1000))
+        for (var until = DateTime.Now.AddMinutes(3); DateTime.Now < until; Thread.Sleep(1000))
         {
             try
             {
                 if (client.GetAsync(Browser.Address).Result.IsSuccessStatusCode) return;
             }
-            catch (AggregateException) when (DateTime.Now < until)
+            catch (AggregateException)
             {
             }
         }
+        throw new TimeoutException("the site did not start");
     }
 
     public void Dispose() => process.Kill(entireProcessTree: true);
