@@ -57,9 +57,9 @@ public partial class _Default : System.Web.UI.Page
         Session["baas"] = d;
 
         // These defaults stay when the user row is missing. The organisation is then 'не задан',
-        // and v = true keeps the assignment filter on.
+        // and restricted = true keeps the assignment filter on.
         string org = "не задан";
-        Boolean v = true;
+        Boolean restricted = true;
 
         using (SqlConnection connection = new SqlConnection(GetConnectionStringByName("DefaultConnection")))
         {
@@ -79,7 +79,7 @@ public partial class _Default : System.Web.UI.Page
                     Console.WriteLine(reader.GetString(0) + "\t" + reader.GetBoolean(1));
                     Session["aab"] = reader.GetString(0);
                     org = reader.GetString(0);
-                    v = reader.GetBoolean(1);
+                    restricted = reader.GetBoolean(1);
                     Session["vivas"] = reader.GetBoolean(1);
                 }
 
@@ -137,10 +137,11 @@ public partial class _Default : System.Web.UI.Page
             // Настройка фильтров
             if (DropDownList3.SelectedValue == "Все")
             {
-                // When v is false the user sees every document of the organisation in @bassa. When
-                // v is true, only rows where one of pop1..pop5 equals @uusa or @adda are shown.
-                // The values for those parameters are bound by the data sources themselves.
-                if (v == false)
+                // When restricted is false the user sees every document of the organisation in
+                // @bassa. When restricted is true, only rows where one of pop1..pop5 equals @uusa or
+                // @adda are shown. The values for those parameters are bound by the data sources
+                // themselves.
+                if (restricted == false)
                 {
                     // Column 104 is the dd.mm.yyyy date style, so a date is shown as 05.03.2021.
                     // The nmm column keeps nmestonah only when it is numeric and holds nothing but
@@ -161,7 +162,7 @@ public partial class _Default : System.Web.UI.Page
             // is an empty datisp0.
             if (DropDownList3.SelectedValue == "Не исполненные")
             {
-                if (v == false)
+                if (restricted == false)
                 {
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CAST((case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) AS INT) AS nmm FROM [vx] WHERE [dsnk0]='' and [org]= @bassa ORDER BY nom DESC";
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CAST((case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) AS INT) AS nmm FROM [is] WHERE [datisp0]='' and [org]= @bassa ORDER BY nomis DESC";
@@ -177,7 +178,7 @@ public partial class _Default : System.Web.UI.Page
             // Under control is flagged by ktr in vx, but by kon in is and vnu.
             if (DropDownList3.SelectedValue == "На контроле")
             {
-                if (v == false)
+                if (restricted == false)
                 {
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CAST((case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) AS INT) AS nmm FROM [vx] WHERE [ktr]=1 and [org]= @bassa ORDER BY nom DESC";
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CAST((case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) AS INT) AS nmm FROM [is] WHERE [kon]=1 and [org]= @bassa ORDER BY nomis DESC";
@@ -193,7 +194,7 @@ public partial class _Default : System.Web.UI.Page
             // Completed is the reverse of pending: the same date columns are non-empty.
             if (DropDownList3.SelectedValue == "Исполненные")
             {
-                if (v == false)
+                if (restricted == false)
                 {
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CAST((case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) AS INT) AS nmm FROM [vx] WHERE [dsnk0]<>'' and [org]= @bassa ORDER BY nom DESC";
                     SqlDataSource2.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dsk0, 104) AS dsk, CAST((case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) AS INT) AS nmm FROM [is] WHERE [datisp0]<>'' and [org]= @bassa ORDER BY nomis DESC";

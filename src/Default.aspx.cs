@@ -7,7 +7,7 @@ using System.Data;
 public partial class _Default : System.Web.UI.Page
 {
     // The organisation whose lists were built last.
-    string jurrooo;
+    string selectedOrganisation;
 
     /// <summary>
     /// Returns the connection string of that name from web.config, or null where there is none.
@@ -38,10 +38,10 @@ public partial class _Default : System.Web.UI.Page
         string bas1;
         // Stays as this text when the user has no row in login9. The second query then searches by
         // this text instead of a real parent value.
-        string ooo = "не задан";
+        string org = "не задан";
         // Defaults to true, so a user with no login9 row gets the lists restricted by the
         // pop1..pop5 columns.
-        bool vob = true;
+        bool restricted = true;
         bas = 1;
         Session["baas"] = bas;
 
@@ -56,15 +56,15 @@ public partial class _Default : System.Web.UI.Page
             SqlDataReader dr = cmd.ExecuteReader();
             if (dr.HasRows)
             {
-                // If several rows match, the last row read wins for ooo, vob and the session
+                // If several rows match, the last row read wins for org, restricted and the session
                 // values.
                 while (dr.Read())
                 {
                     Console.WriteLine(dr.GetString(0) + "\t" +
                         dr.GetBoolean(1));
                     Session["aab"] = dr.GetString(0);
-                    ooo = dr.GetString(0);
-                    vob = dr.GetBoolean(1);
+                    org = dr.GetString(0);
+                    restricted = dr.GetBoolean(1);
                     Session["vivas"] = dr.GetBoolean(1);
                 }
             }
@@ -77,7 +77,7 @@ public partial class _Default : System.Web.UI.Page
             // Only rows whose parent is exactly '0_' count. When none match, Session["aad"] keeps
             // its value from an earlier request.
             cmd = new SqlCommand(@"SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;", con);
-            cmd.Parameters.AddWithValue("@key", ooo);
+            cmd.Parameters.AddWithValue("@key", org);
             dr = cmd.ExecuteReader();
             if (dr.HasRows)
             {
@@ -112,8 +112,8 @@ public partial class _Default : System.Web.UI.Page
                 Console.WriteLine("No rows found.");
             }
             dr.Close();
-            // All reads are done before the commands are built, so vob reflects this user when the
-            // branches below run.
+            // All reads are done before the commands are built, so restricted reflects this user when
+            // the branches below run.
             con.Close();
 
             // The four status checks are independent ifs. If the value matches none of these
@@ -122,7 +122,7 @@ public partial class _Default : System.Web.UI.Page
             {
                 // viv false means the full organisation list. viv true limits rows to those where
                 // any of pop1..pop5 equals @uusa or @adda.
-                if (!vob)
+                if (!restricted)
                 {
                     // @bassa, @uusa and @adda are not given values in this method. The data
                     // sources must resolve them at bind time.
@@ -139,7 +139,7 @@ public partial class _Default : System.Web.UI.Page
             }
             if (DropDownList3.SelectedValue == "Не исполненные")
             {
-                if (!vob)
+                if (!restricted)
                 {
                     // For the incoming table, completion is marked by dsnk0. The other two tables
                     // use datisp0. An empty string means not completed, so a NULL there matches
@@ -157,7 +157,7 @@ public partial class _Default : System.Web.UI.Page
             }
             if (DropDownList3.SelectedValue == "На контроле")
             {
-                if (!vob)
+                if (!restricted)
                 {
                     // The incoming table marks documents under review with ktr = 1. The other two
                     // tables use kon = 1.
@@ -174,7 +174,7 @@ public partial class _Default : System.Web.UI.Page
             }
             if (DropDownList3.SelectedValue == "Исполненные")
             {
-                if (!vob)
+                if (!restricted)
                 {
                     // The completed filter is the exact negation of the pending filter on the same
                     // column, so the two lists never share a row. NULL values are the one
@@ -211,7 +211,7 @@ public partial class _Default : System.Web.UI.Page
         // Set only after a successful load, so Session["organ"] = "Yes" means the lists were built
         // for Session["orgaa"].
         Session["organ"] = "Yes";
-        jurrooo = DropDownList2.SelectedValue;
-        Session["orgaa"] = jurrooo;
+        selectedOrganisation = DropDownList2.SelectedValue;
+        Session["orgaa"] = selectedOrganisation;
     }
 }
