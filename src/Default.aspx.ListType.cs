@@ -53,8 +53,8 @@ public partial class _Default : System.Web.UI.Page
         Panel6.Visible = false;
 
         // Session["baas"] falls back to 1 when no rekv row matches the selected requisite.
-        decimal d = 1;
-        Session["baas"] = d;
+        decimal orgNumber = 1;
+        Session["baas"] = orgNumber;
 
         // These defaults stay when the user row is missing. The organisation is then 'не задан',
         // and restricted = true keeps the assignment filter on.
@@ -101,7 +101,6 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine(reader.GetString(0) + "\t" + reader.GetString(1));
                     Session["aad"] = reader.GetString(0);
-                    string bas = reader.GetString(0);
                 }
 
             }

@@ -34,16 +34,14 @@ public partial class _Default : System.Web.UI.Page
 
         // 1 is the fallback organisation number. It stays in Session["baas"] when rekv has no row
         // for the selected name.
-        decimal bas = 1;
-        string bas1;
+        decimal orgNumber = 1;
         // Stays as this text when the user has no row in login9. The second query then searches by
         // this text instead of a real parent value.
         string org = "не задан";
         // Defaults to true, so a user with no login9 row gets the lists restricted by the
         // pop1..pop5 columns.
         bool restricted = true;
-        bas = 1;
-        Session["baas"] = bas;
+        Session["baas"] = orgNumber;
 
         SqlConnection con = new SqlConnection(GetConnectionStringByName("DefaultConnection"));
         try
@@ -86,7 +84,6 @@ public partial class _Default : System.Web.UI.Page
                     Console.WriteLine(dr.GetString(0) + "\t" +
                         dr.GetString(1));
                     Session["aad"] = dr.GetString(0);
-                    bas1 = dr.GetString(0);
                 }
             }
             else
@@ -197,7 +194,7 @@ public partial class _Default : System.Web.UI.Page
             // the session flags below are not set.
             if (con != null)
             {
-                ((IDisposable)con).Dispose();
+                con.Dispose();
             }
         }
 
