@@ -142,7 +142,7 @@ public partial class _Default : System.Web.UI.Page
                 // themselves.
                 if (restricted == false)
                 {
-                    // Column 104 is the dd.mm.yyyy date style, so a date is shown as 05.03.2021.
+                    // Style 104 is the dd.mm.yyyy date format, so a date is shown as 05.03.2021.
                     // The nmm column keeps nmestonah only when it is numeric and holds nothing but
                     // digits, signs and spaces. Anything else becomes '' and CAST turns that into
                     // 0. So '12' gives 12, and '12a' or '1.5' gives 0.
